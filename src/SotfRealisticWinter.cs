@@ -15,15 +15,6 @@ namespace SotfRealisticWinter
         public float TempC;
         public float Snowfall;
     }
-    public interface IWeatherSource
-    {
-        WeatherSample Current { get; }
-        float Days { get; }
-        /// <summary>
-        /// The step is measured in days, not seconds.
-        /// </summary>
-        void Advance(float dtDays);
-    }
 
     public struct ModelSettings
     {
