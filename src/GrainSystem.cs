@@ -82,9 +82,10 @@ internal sealed class GrainSystem
         // find shelter.
         _upwind = new Vector3(-Mathf.Cos(a), 0f, -Mathf.Sin(a));
 
-        foreach (string layer in Split(c.WaterLayers.Value))
+        // Layer names are matched as written, so they are not lowercased like the keywords.
+        foreach (string layer in c.WaterLayers.Value.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
         {
-            int l = LayerMask.NameToLayer(layer);
+            int l = LayerMask.NameToLayer(layer.Trim());
             if (l >= 0) _waterMask |= 1 << l;
             else Plugin.Logger.LogInfo($"Grains: layer '{layer}' does not exist, ignored.");
         }
