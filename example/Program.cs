@@ -46,6 +46,8 @@ public static class Game
     {
         Paths.BepInExRootPath = Path.GetFullPath(root);
         SceneManager.LoadScene("TitleScreen");
+        Place<Camera>("Main Camera", new Vector3(0f, 1.7f, 0f));
+        Box("TitleBackdrop", new Vector3(0f, -0.5f, 0f), new Vector3(50f, 1f, 50f));
         Lit = new Shader("HDRP/Lit", ("_BaseColor", ShaderPropertyType.Color), ("_Smoothness", ShaderPropertyType.Range),
             ("_Metallic", ShaderPropertyType.Range));
         Terrain = new Shader("Game/Terrain", ("_BaseColor", ShaderPropertyType.Color), ("_SnowGroundAmount", ShaderPropertyType.Float));
@@ -71,6 +73,7 @@ public static class Game
     {
         SceneManager.LoadScene("World");
         Place<Camera>("Main Camera", new Vector3(0f, 1.7f, 0f));
+        Box("TitleBackdrop", new Vector3(0f, -0.5f, 0f), new Vector3(50f, 1f, 50f));
         Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(200f, 1f, 200f)).gameObject.AddComponent<MeshRenderer>()
             .sharedMaterial = new Material(Terrain) { name = "TerrainGround" };
         Box("Wall", new Vector3(3f, 1.5f, 0f), new Vector3(0.3f, 3f, 4f)).gameObject.AddComponent<MeshRenderer>()
