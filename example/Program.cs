@@ -32,7 +32,7 @@ Game.Run(seconds, presses.ToArray());
 foreach (var g in Shader.GlobalFloats) Console.WriteLine($"global {g.Key} = {g.Value:0.0000}");
 var materials = Resources.FindObjectsOfTypeAll<Material>();
 for (int i = 0; i < materials.Length; i++)
-    foreach (var f in materials[i].Floats) Console.WriteLine($"material {materials[i].name}: {f.Key} = {f.Value:0.0000}");
+    foreach (var f in materials[i].Floats) Console.WriteLine($"material {materials[i].name} [{materials[i].shader.name}]: {f.Key} = {f.Value:0.0000}");
 Console.WriteLine($"grain instances drawn in the last frame: {Graphics.InstancedLastFrame} instanced, " +
                   $"{Graphics.DrawMeshLastFrame} with DrawMesh");
 
