@@ -40,22 +40,21 @@ public static class Game
 {
     public const float Step = 1f / 30f;
     public const float WorldAt = 5f;
+    private static Shader _terrain = null!, _building = null!;
 
-    /// <summary>The loader's part: the root, the game's loaded shaders, the plugin made and loaded.</summary>
+    /// <summary>The game's title scene (a camera over a backdrop) and loaded shaders; then the loader's part: the root, the plugin made and loaded.</summary>
     public static void Start(string root)
     {
         Paths.BepInExRootPath = Path.GetFullPath(root);
         SceneManager.LoadScene("TitleScreen");
         Place<Camera>("Main Camera", new Vector3(0f, 1.7f, 0f));
         Box("TitleBackdrop", new Vector3(0f, -0.5f, 0f), new Vector3(50f, 1f, 50f));
-        Lit = new Shader("HDRP/Lit", ("_BaseColor", ShaderPropertyType.Color), ("_Smoothness", ShaderPropertyType.Range),
+        new Shader("HDRP/Lit", ("_BaseColor", ShaderPropertyType.Color), ("_Smoothness", ShaderPropertyType.Range),
             ("_Metallic", ShaderPropertyType.Range));
-        Terrain = new Shader("Game/Terrain", ("_BaseColor", ShaderPropertyType.Color), ("_SnowGroundAmount", ShaderPropertyType.Float));
-        Building = new Shader("Game/Building", ("_BaseColor", ShaderPropertyType.Color), ("_SnowRoofAmount", ShaderPropertyType.Float));
+        _terrain = new Shader("Game/Terrain", ("_BaseColor", ShaderPropertyType.Color), ("_SnowGroundAmount", ShaderPropertyType.Float));
+        _building = new Shader("Game/Building", ("_BaseColor", ShaderPropertyType.Color), ("_SnowRoofAmount", ShaderPropertyType.Float));
         new Plugin().Load();
     }
-
-    public static Shader Lit = null!, Terrain = null!, Building = null!;
 
     /// <summary>The game's part: frames of Step seconds; the world scene loads at WorldAt; a key is down in the frame of its second.</summary>
     public static void Run(float seconds, params (KeyCode Key, float At)[] presses)
@@ -73,11 +72,10 @@ public static class Game
     {
         SceneManager.LoadScene("World");
         Place<Camera>("Main Camera", new Vector3(0f, 1.7f, 0f));
-        Box("TitleBackdrop", new Vector3(0f, -0.5f, 0f), new Vector3(50f, 1f, 50f));
         Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(200f, 1f, 200f)).gameObject.AddComponent<MeshRenderer>()
-            .sharedMaterial = new Material(Terrain) { name = "TerrainGround" };
+            .sharedMaterial = new Material(_terrain) { name = "TerrainGround" };
         Box("Wall", new Vector3(3f, 1.5f, 0f), new Vector3(0.3f, 3f, 4f)).gameObject.AddComponent<MeshRenderer>()
-            .sharedMaterial = new Material(Building) { name = "BuildingWall" };
+            .sharedMaterial = new Material(_building) { name = "BuildingWall" };
         Place<SphereCollider>("Rock", new Vector3(-3f, 0f, 2f)).radius = 1f;
         var pond = Box("Pond", new Vector3(0f, -0.45f, -4f), new Vector3(4f, 1f, 3f));
         pond.isTrigger = true;
