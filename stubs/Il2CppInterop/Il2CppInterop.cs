@@ -8,9 +8,7 @@ namespace Il2CppInterop.Runtime.InteropTypes
     /// <summary>Base of every object of the game's runtime; the pointer stands for the native object.</summary>
     public class Il2CppObjectBase
     {
-        public IntPtr Pointer { get; }
-
-        public Il2CppObjectBase(IntPtr pointer) { Pointer = pointer; }
+        public Il2CppObjectBase(IntPtr pointer) { }
     }
 }
 

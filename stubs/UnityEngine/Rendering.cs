@@ -63,8 +63,6 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) => _floats[Shader.NameOf(nameID)] = value;
         public void SetFloat(string name, float value) => _floats[name] = value;
 
-        public float GetFloat(string name) => _floats.TryGetValue(name, out float v) ? v : 0f;
-
         // Nothing is rendered here, so a colour is not kept.
         public void SetColor(string name, Color value) { }
     }
