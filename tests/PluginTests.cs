@@ -57,7 +57,7 @@ public class PluginTests
         Start("[2. Intensity]\nStartGroundCover = 0.5\n[3. Performance]\nSmoothingSeconds = 0\n" +
               "[4. Targets]\nGroundProperty = _SnowGroundAmount\n");
         Game.Run(3f);
-        Assert.Equal(0.5f, Shader.GetGlobalFloat("_SnowGroundAmount"), 3);
+        Assert.Equal(0.5f, Shader.GlobalFloats["_SnowGroundAmount"], 3);
         Assert.Single(Shader.GlobalFloats);
     }
 

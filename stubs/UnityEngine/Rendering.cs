@@ -36,8 +36,6 @@ namespace UnityEngine
 
         public static void SetGlobalFloat(int nameID, float value) => Globals[NameOf(nameID)] = value;
 
-        public static float GetGlobalFloat(string name) => Globals.TryGetValue(name, out float v) ? v : 0f;
-
         public int GetPropertyCount() => _properties.Length;
         public string GetPropertyName(int propertyIndex) => _properties[propertyIndex].Name;
         public ShaderPropertyType GetPropertyType(int propertyIndex) => _properties[propertyIndex].Type;
