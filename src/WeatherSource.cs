@@ -122,18 +122,18 @@ public sealed class StandaloneWeather : IWeatherSource
     private float Temperature(float t)
     {
         float coldD = _c.EffColdDays;
-        float transD = coldD + _c.EffThawDays;       // length of one cycle
+        float cycleD = coldD + _c.EffThawDays;       // length of one cycle
         bool loop = _c.LoopCycle.Value;
         // Without looping, time is held just short of the cycle end, so the temperature stays at
         // the thaw mean.
-        float x = loop ? t % transD : MathF.Min(t, transD - 0.001f); // position in the cycle
+        float x = loop ? t % cycleD : MathF.Min(t, cycleD - 0.001f); // position in the cycle
 
         // wrap overlap: while x<1 at the start of a repeated cycle, ramp back
         // from the thaw mean down to the cold mean instead of jumping.
         float phase;
         // Skipped in the very first cycle, which starts straight in the cold valley instead of
         // ramping down.
-        if (loop && t >= transD && x < 1f)
+        if (loop && t >= cycleD && x < 1f)
             phase = 1f - Smooth01(x);
         else if (x < coldD)
             phase = 0f;                          // clear freeze: hold the low valley
