@@ -364,8 +364,8 @@ internal sealed class GrainSystem
         // The noise (0..1) becomes a factor between 0.65 and 1.45.
         float noise = Mathf.Lerp(0.65f, 1.45f, Noise2(point.x / 6f, point.z / 6f));
 
-        float dep = _c.DriftStrength.Value;
-        if (dep <= 0f) return noise;
+        float strength = _c.DriftStrength.Value;
+        if (strength <= 0f) return noise;
 
         float sh = _c.ShelterMeters.Value;
         // The shelter ray starts 0.8 m above the landing point, so the ground itself does not
@@ -377,9 +377,9 @@ internal sealed class GrainSystem
             float lee = 1f - hit.distance / sh;
             // Example: strength 1 with an obstacle at a quarter of ShelterMeters gives lee 0.75,
             // so the factor is 1 + 2.5 * 0.75 = 2.875.
-            noise *= 1f + dep * 2.5f * lee;
+            noise *= 1f + strength * 2.5f * lee;
         }
-        else noise *= Mathf.Lerp(1f, 0.85f, Mathf.Clamp01(dep));     // in the open a little less snow stays
+        else noise *= Mathf.Lerp(1f, 0.85f, Mathf.Clamp01(strength));     // in the open a little less snow stays
         return MathF.Max(0.05f, noise);
     }
 
