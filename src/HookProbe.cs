@@ -146,7 +146,7 @@ public static class HookProbe
         L("## SHADERS (name or a property contains a keyword)");
         var seen = new HashSet<string>();
 
-        Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<Shader> loaded = Resources.FindObjectsOfTypeAll<Shader>();
+        var loaded = Resources.FindObjectsOfTypeAll<Shader>();
 
         int shown = 0;
         for (int i = 0; i < loaded.Length; i++)
@@ -185,7 +185,7 @@ public static class HookProbe
         // how many materials use each matching shader - useful to gauge cost
         L("## MATERIALS per matching shader (count)");
         var counts = new Dictionary<string, int>();
-        Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<Material> mats = Resources.FindObjectsOfTypeAll<Material>();
+        var mats = Resources.FindObjectsOfTypeAll<Material>();
 
         for (int i = 0; i < mats.Length; i++)
         {
