@@ -22,4 +22,4 @@ namespace SotfRealisticWinter
         public float RoofAccumulation, RoofMelt, IceFreezeDays, IceThawDays;
     }
 
-};
+}
